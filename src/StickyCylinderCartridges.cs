@@ -135,10 +135,11 @@ namespace Sellelia
 
         private void Revolver_EjectChambers(On.FistVR.Revolver.orig_EjectChambers orig, Revolver self)
         {
-            // Revolvers with a magazine are left entirely alone, and the original method is never
-            // called for any revolver, so this hook replaces ejection completely.
+            // Revolvers with a magazine keep the game's own ejection; for all others this hook
+            // replaces ejection completely.
             if (self.Magazine != null)
             {
+                orig(self);
                 return;
             }
             // If true, then the jerk out conditions are satisfied.
@@ -151,9 +152,9 @@ namespace Sellelia
             {
                 velForward = -velForward;
             }
-            // The -2 threshold matches the vanilla constant that the IL patch rewrites, but this
-            // check stays at -2 whatever the configured force is.
-            if(velForward < -2f)
+            // The threshold is the one the patched UpdateCylinderRelease uses: the configured force
+            // while the easier jerk out hook is attached, else the vanilla -2.
+            if(velForward < (isEasierJerkOutEnabled ? -jerkOutForceRequired.Value : -2f))
             {
                 doJerkOut = true;
             }

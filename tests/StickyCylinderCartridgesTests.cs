@@ -138,6 +138,28 @@ public class StickyCylinderCartridgesTests : IDisposable
     }
 
     [Fact]
+    public void EasierJerkOutLowersTheForceAJerkNeeds()
+    {
+        Load("Required Jerk Out Force = 1");
+        Assert.Equal("su", Left("su", r => Program.Jerk(r, 1.5f)));
+
+        UnityEngine.Object.Destroy(plugin.gameObject);
+        Load("Enable Easier Jerk Out = true", "Required Jerk Out Force = 1");
+        Assert.Equal("s.", Left("su", r => Program.Jerk(r, 1.5f)));
+    }
+
+    [Fact]
+    public void RevolverWithAMagazineKeepsTheGamesEjection()
+    {
+        Load();
+        Assert.Equal("..", Left("su", r =>
+        {
+            r.Magazine = new FVRFireArmMagazine();
+            r.EjectChambers();
+        }));
+    }
+
+    [Fact]
     public void ChangedSettingsMoveTheHooksWithinASecond()
     {
         Load("Required Jerk Out Force = 1");
