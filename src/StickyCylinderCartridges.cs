@@ -187,12 +187,12 @@ namespace Sellelia
                     // A 0.5 velocity throws the loader out, whereas gravity ejection below uses
                     // 0.01 so it only drops free.
                     speedloaderObject.GetComponent<Rigidbody>().velocity = -self.Cylinder.transform.forward * 0.5f;
-                    Speedloader component = speedloaderObject.GetComponent<Speedloader>();
+                    Speedloader speedloader = speedloaderObject.GetComponent<Speedloader>();
                     for (int i = 0; i < self.Chambers.Length; i++)
                     {
-                        component.Chambers[i].IsLoaded = self.Chambers[i].IsFull;
-                        component.Chambers[i].IsSpent = self.Chambers[i].IsSpent;
-                        component.Chambers[i].UpdateViz();
+                        speedloader.Chambers[i].IsLoaded = self.Chambers[i].IsFull;
+                        speedloader.Chambers[i].IsSpent = self.Chambers[i].IsSpent;
+                        speedloader.Chambers[i].UpdateViz();
                         // Chambers are cleared only after their state has been copied into the
                         // loader, so the two loops cannot be merged in another order.
                         self.Chambers[i].SetRound(null, false);
@@ -342,12 +342,12 @@ namespace Sellelia
                                                                self.Cylinder.transform.rotation);
                     self.PlayAudioEvent(FirearmAudioEventType.MagazineOut);
                     speedloaderObject.GetComponent<Rigidbody>().velocity = -self.Cylinder.transform.forward * 0.01f;
-                    Speedloader component = speedloaderObject.GetComponent<Speedloader>();
+                    Speedloader speedloader = speedloaderObject.GetComponent<Speedloader>();
                     for (int i = 0; i < self.Chambers.Length; i++)
                     {
-                        component.Chambers[i].IsLoaded = self.Chambers[i].IsFull;
-                        component.Chambers[i].IsSpent = self.Chambers[i].IsSpent;
-                        component.Chambers[i].UpdateViz();
+                        speedloader.Chambers[i].IsLoaded = self.Chambers[i].IsFull;
+                        speedloader.Chambers[i].IsSpent = self.Chambers[i].IsSpent;
+                        speedloader.Chambers[i].UpdateViz();
                         self.Chambers[i].SetRound(null, false);
                     }
                     return;
