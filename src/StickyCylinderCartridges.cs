@@ -180,7 +180,7 @@ namespace Sellelia
                     // The speedloader is spawned 1.6 cartridge lengths behind the cylinder face so
                     // it clears the chambers, and it inherits each chamber's loaded and spent
                     // state before the chambers are emptied.
-                    GameObject speedloaderObject = Instantiate(FistVR.IM.OD[loadedSpeedLoader].GetGameObject(),
+                    GameObject speedloaderObject = Instantiate(IM.OD[loadedSpeedLoader].GetGameObject(),
                                                                self.Cylinder.transform.position - self.Cylinder.transform.forward * self.Cylinder.CartridgeLength * 1.6f,
                                                                self.Cylinder.transform.rotation);
                     self.PlayAudioEvent(FirearmAudioEventType.MagazineOut);
@@ -307,12 +307,10 @@ namespace Sellelia
                 hand.OtherHand.ForceSetInteractable(round);
                 round.BeginInteraction(hand.OtherHand);
             }
-            else if (hand.OtherHand.CurrentInteractable is FVRFireArmRound && (hand.OtherHand.CurrentInteractable as FVRFireArmRound).RoundType == round.RoundType && (hand.OtherHand.CurrentInteractable as FVRFireArmRound).ProxyRounds.Count < (hand.OtherHand.CurrentInteractable as FVRFireArmRound).MaxPalmedAmount && Vector3.Distance(hand.Input.Pos, hand.OtherHand.Input.Pos) < 0.15f)
+            else if (hand.OtherHand.CurrentInteractable is FVRFireArmRound heldRound && heldRound.RoundType == round.RoundType && heldRound.ProxyRounds.Count < heldRound.MaxPalmedAmount && Vector3.Distance(hand.Input.Pos, hand.OtherHand.Input.Pos) < 0.15f)
             {
-                FireArmRoundClass roundClass = round.RoundClass;
-                FVRObject objectWrapper = round.ObjectWrapper;
-                (hand.OtherHand.CurrentInteractable as FVRFireArmRound).AddProxy(roundClass, objectWrapper);
-                (hand.OtherHand.CurrentInteractable as FVRFireArmRound).UpdateProxyDisplay();
+                heldRound.AddProxy(round.RoundClass, round.ObjectWrapper);
+                heldRound.UpdateProxyDisplay();
                 Destroy(round.gameObject);
             }
         }
